@@ -63,20 +63,11 @@ class Session
             var r = new BinaryReader(new MemoryStream(data));
             try
             {
-                if ((status & 8) != 0)
+                // A pooled connection handed to its next user: what it left open is rolled back.
+                if ((status & 8) != 0 && inTran)
                 {
-                    if (inTran)
-                    {
-                        Exec("ROLLBACK");
-                        inTran = false;
-                    }
-                    Env(18, new byte[0], new byte[0]);
-                }
-                if (type == 6)
-                {
-                    Done(0xFD, 0x20, 0);
-                    Send();
-                    continue;
+                    Exec("ROLLBACK");
+                    inTran = false;
                 }
                 r.BaseStream.Position = r.ReadUInt32();
                 if (type == 1)
@@ -109,7 +100,7 @@ class Session
     {
         Func<int, string> text = i => Encoding.Unicode.GetString(d, BitConverter.ToUInt16(d, i), BitConverter.ToUInt16(d, i + 2) * 2);
         // The password travels with each byte's nibbles swapped and XORed with 0xA5.
-        byte[] pw = Encoding.Unicode.GetBytes(text(44)).Select(b => (byte)(((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4) & 0xFF)).ToArray();
+        byte[] pw = d.Skip(BitConverter.ToUInt16(d, 44)).Take(BitConverter.ToUInt16(d, 46) * 2).Select(b => (byte)(((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4) & 0xFF)).ToArray();
         var csb = new NpgsqlConnectionStringBuilder
         {
             Host = "127.0.0.1", Username = text(40), Password = Encoding.Unicode.GetString(pw), Database = text(68),
@@ -127,7 +118,6 @@ class Session
             Send();
             return false;
         }
-        Env(1, Encoding.Unicode.GetBytes(csb.Database), new byte[0], true);
         Env(7, collation, new byte[0]);
         Token(0xAD, b =>
         {
@@ -233,7 +223,7 @@ class Session
         object result = cmd.ExecuteScalar();
         Done(0xFF, More | Count, (long)new NpgsqlCommand(changed, pg).ExecuteScalar() - before);
         w.Write((byte)0x79);
-        w.Write(result is int || result is long || result is short ? Convert.ToInt32(result) : 0);
+        w.Write(result is int || result is long ? Convert.ToInt32(result) : 0);
     }
 
     void Query(NpgsqlCommand cmd, byte done)
@@ -250,17 +240,13 @@ class Session
                     w.Write(0);
                     w.Write((ushort)1);
                     Type t = rd.GetFieldType(i);
-                    if (t == typeof(int) || t == typeof(short) || t == typeof(long))
+                    if (t == typeof(int) || t == typeof(long))
                     {
                         w.Write(new byte[] { 0x26, (byte)(t == typeof(long) ? 8 : 4) });
                     }
                     else if (t == typeof(DateTime))
                     {
                         w.Write(new byte[] { 0x6F, 8 });
-                    }
-                    else if (t == typeof(bool))
-                    {
-                        w.Write(new byte[] { 0x68, 1 });
                     }
                     else
                     {
@@ -291,7 +277,7 @@ class Session
     void Write(Type t, object v)
     {
         bool isNull = v is DBNull;
-        if (t == typeof(int) || t == typeof(short) || t == typeof(long))
+        if (t == typeof(int) || t == typeof(long))
         {
             w.Write((byte)(isNull ? 0 : t == typeof(long) ? 8 : 4));
             if (!isNull && t == typeof(long))
@@ -312,14 +298,6 @@ class Session
                 var d = (DateTime)v;
                 w.Write((d.Date - new DateTime(1900, 1, 1)).Days);
                 w.Write((uint)Math.Round(d.TimeOfDay.Ticks / (TimeSpan.TicksPerSecond / 300.0)));
-            }
-        }
-        else if (t == typeof(bool))
-        {
-            w.Write((byte)(isNull ? 0 : 1));
-            if (!isNull)
-            {
-                w.Write((bool)v);
             }
         }
         else if (isNull)
@@ -343,7 +321,7 @@ class Session
     static object Value(BinaryReader r)
     {
         byte type = r.ReadByte();
-        if (type == 0x26 || type == 0x6F || type == 0x68)
+        if (type == 0x26 || type == 0x6F)
         {
             r.ReadByte();
             byte[] b = r.ReadBytes(r.ReadByte());
@@ -355,11 +333,7 @@ class Session
             {
                 return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * (TimeSpan.TicksPerSecond / 300.0)));
             }
-            if (type == 0x68)
-            {
-                return b[0] != 0;
-            }
-            return b.Length == 8 ? BitConverter.ToInt64(b, 0) : b.Length == 4 ? (object)BitConverter.ToInt32(b, 0) : b.Length == 2 ? BitConverter.ToInt16(b, 0) : b[0];
+            return b.Length == 8 ? BitConverter.ToInt64(b, 0) : (object)BitConverter.ToInt32(b, 0);
         }
         bool unicode = type == 0xE7 || type == 0xEF || type == 0x63;
         byte[] data;
@@ -438,12 +412,12 @@ class Session
         w.Write(part.ToArray());
     }
 
-    void Env(byte type, byte[] now, byte[] before, bool text = false)
+    void Env(byte type, byte[] now, byte[] before)
     {
         Token(0xE3, b =>
         {
             b.Write(type);
-            b.Write((byte)(text ? now.Length / 2 : now.Length));
+            b.Write((byte)now.Length);
             b.Write(now);
             b.Write((byte)before.Length);
             b.Write(before);
