@@ -423,8 +423,8 @@ WHERE     (NOT (Azonosito IN
             }
             else
             {
-                // The inverse mask is built from 24 bits. For example, i = 2 gives 0xfffffb.
-                hatvany = 0xffffff ^ hatvany;
+                // The inverse mask keeps every other bit. For example, i = 2 gives ~4.
+                hatvany = ~hatvany;
                 bits = bits & hatvany;
             }
         }

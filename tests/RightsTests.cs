@@ -15,6 +15,9 @@ namespace Elfoglaltsag.Tests
             bits = 13;
             database.SetBit(2, ref bits, false);
             Assert.Equal(9, bits);
+            bits = 0x3000004;
+            database.SetBit(24, ref bits, false);
+            Assert.Equal(0x2000004, bits);
         }
     }
 }
