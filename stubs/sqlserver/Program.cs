@@ -172,7 +172,7 @@ class Session
         else
         {
             string list = string.Join(", ", values.Select((v, i) => "$" + (i + 1)));
-            Run(() => Call(Regex.Replace(name, @"^(\[?dbo\]?\.)?\[?|\]$", ""), list, values));
+            Run(() => Call(Regex.Match(name, @"\w+(?=\]?$)").Value, list, values));
         }
     }
 
