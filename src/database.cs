@@ -17,11 +17,11 @@ namespace Elfoglaltsag
     class database
     {
         /// <summary>
-        /// Dates are written into SQL text as month/day/year with fixed zero milliseconds. In a
-        /// custom .NET format the '/' becomes the current culture's date separator. For example, 5
-        /// March 2014 14:30 gives "03/05/14 14:30:00.000" when the separator is '/'.
+        /// Dates are written into SQL text as yyyyMMdd with fixed zero milliseconds, a form that
+        /// SQL Server reads the same whatever its date order, with no culture's separators. For
+        /// example, 5 March 2014 14:30 gives "20140305 14:30:00.000".
         /// </summary>
-        private const string datetimeFormatString = "MM/dd/yy HH:mm:ss.000";
+        private const string datetimeFormatString = @"yyyyMMdd HH\:mm\:ss.000";
         //Kapcsolatszöveg a dbSettings.cs-ből
         private string connectionString;
         //Kapcsolat
@@ -54,18 +54,23 @@ namespace Elfoglaltsag
         public void Dispose(bool commit)
         {
             //feltételezik, hogy azoknál hívják csak, akiknél minden korábban sikeres volt
-            if (commit)
+            try
             {
-                transaction.Commit();
+                if (commit)
+                {
+                    transaction.Commit();
+                }
+                else
+                {
+                    transaction.Rollback();
+                }
             }
-            else
+            finally
             {
-                transaction.Rollback();
+                connection.Close();
+                transaction.Dispose();
+                connection.Dispose();
             }
-
-            connection.Close();
-            transaction.Dispose();
-            connection.Dispose();
         }
 
 
@@ -137,10 +142,10 @@ namespace Elfoglaltsag
         public DataSet GetAllAppointments(string where)
         {
             string query = "SELECT * FROM vElfoglaltsagok " + where;
-            // This adapter opens its own connection from the connection string, outside the
-            // transaction. Its results show only data visible to other connections, not the
-            // uncommitted changes made through this instance.
-            SqlDataAdapter da = new SqlDataAdapter(query, connectionString);
+            // The query runs in this instance's transaction, so it sees the uncommitted changes
+            // made through it and does not wait on their locks.
+            SqlDataAdapter da = new SqlDataAdapter(query, connection);
+            da.SelectCommand.Transaction = transaction;
             DataSet ds = new DataSet();
             da.Fill(ds);
             da.Dispose();

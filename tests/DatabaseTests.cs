@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -13,6 +14,12 @@ namespace Elfoglaltsag.Tests
     public class DatabaseTests
     {
         DateTime day = new DateTime(2030, 1, 7).AddDays(7 * new Random(Guid.NewGuid().GetHashCode()).Next(800));
+
+        // The program's users run it under the Hungarian culture, whose date separator is ". ".
+        public DatabaseTests()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("hu-HU");
+        }
 
         static string Unique(string name)
         {
@@ -59,6 +66,8 @@ namespace Elfoglaltsag.Tests
             int second = db.AddJob(2, type, 2, "", day.AddHours(10), day.AddHours(11));
             db.JoinJob(second, teacher);
             NewJob(db, type, teacher, -2, 9);
+            // The instance sees its own work before the commit.
+            Assert.Equal(2, db.GetAppointments(day, day.AddDays(1), teacher).Count);
             db.Dispose(true);
 
             db = new database();
