@@ -98,13 +98,12 @@ namespace Elfoglaltsag
                 // parentheses. For example, subject "Matek", group "9.A", type "Óra", no comment
                 // and ID 17 give "Matek\n9.A\nÓra\n(17)".
                 app.Title = string.Format("{0}{1}{2}{3}{4}{5}", teacherID==-2?crlf(dr["Nev"].ToString()):"", crlf(dr["TantargyNev"].ToString()), crlf(dr["EvfolyamCsoportszam"].ToString()), crlf(dr["ElfoglaltsagTipus"].ToString()), crlf(dr["Megjegyzes"].ToString()), "(" + app.ID.ToString() + ")");
-                string hasok = dr["Szin"].ToString();
+                string colorText = dr["Szin"].ToString();
                 // The stored colour text must be something the Color converter can parse, such as
                 // "Red" or "255, 0, 0". Otherwise ConvertFromString throws and the whole load
                 // fails.
                 TypeConverter converter = TypeDescriptor.GetConverter(typeof(Color));
-                object sinek = converter.ConvertFromString(hasok);
-                app.BorderColor = (Color)sinek;
+                app.BorderColor = (Color)converter.ConvertFromString(colorText);
                 app.StartDate = (DateTime)dr["Kezdet"];
                 app.EndDate = (DateTime)dr["Veg"];
                 result.Add(app);
