@@ -383,7 +383,7 @@ WHERE     (NOT (Azonosito IN
             command.CommandType = CommandType.StoredProcedure;
             command.Parameters.Add("@tanar", SqlDbType.Int).Value = ID;
             command.Parameters.Add("@jelszo", SqlDbType.VarChar).Value = newPassword;
-            int response = command.ExecuteNonQuery();
+            command.ExecuteNonQuery();
             command.Dispose();
         }
         public void Setlaw(int ID, int newlaw)
@@ -392,7 +392,7 @@ WHERE     (NOT (Azonosito IN
             command.CommandType = CommandType.StoredProcedure;
             command.Parameters.Add("@tanar", SqlDbType.Int).Value = ID;
             command.Parameters.Add("@law", SqlDbType.Int).Value = newlaw;
-            int response = command.ExecuteNonQuery();
+            command.ExecuteNonQuery();
             command.Dispose();
         }
 
