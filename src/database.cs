@@ -163,7 +163,6 @@ namespace Elfoglaltsag
                 // A null name is stored as an empty string.
                 command.Parameters.Add("@nev", SqlDbType.VarChar).Value = newName ?? "";
                 ok = command.ExecuteNonQuery() != 0;
-                command.Dispose();
             }
             catch { }
             finally { command.Dispose(); }
@@ -187,7 +186,6 @@ namespace Elfoglaltsag
                 command.ExecuteNonQuery();
                 // The new type's identifier comes back as the procedure's RETURN value.
                 result = (int)command.Parameters["@RETURN_VALUE"].Value;
-                command.Dispose();
             }
             catch { }
             finally { command.Dispose(); }
